@@ -203,10 +203,11 @@ namespace SirCli
 				offy=15;
 			}
 			// Last-drawn character, foreground and background per cell; a cell is only re-rendered
-			// when one of them changes or updatec forces a full redraw.
+			// on the thread's first pass, when one of them changes or updatec forces a full redraw.
 			char[,] plck=new char[startx,starty];
 			char[,] plcc=new char[startx,starty];
 			char[,] plcs=new char[startx,starty];
+			bool first=true;
 			while(true) {
 				try{
 				Font font=new Font("Consolas",10,FontStyle.Bold);
@@ -225,7 +226,7 @@ namespace SirCli
 					char cs=mysir.sfondos[ix,jy];
 					hj=getBrush(cc);
 					cl=getColor(cs);
-					if(ck!=plck[i,j]||plcc[i,j]!=cc||plcs[i,j]!=cs||mysir.updatec==true) {
+					if(ck!=plck[i,j]||plcc[i,j]!=cc||plcs[i,j]!=cs||mysir.updatec==true||first) {
 						Bitmap dr=new Bitmap(13,13);
 						Graphics gl=Graphics.FromImage(dr);
 						gl.DrawString(ck+"",font,hj,new PointF(0,0));					
@@ -248,8 +249,12 @@ namespace SirCli
 				}
 			}	
 			// Cleared by whichever thread finishes a pass first, so the others may skip the forced
-			// redraw.
+			// redraw; each thread's first pass has painted all of its cells anyway.
 			mysir.updatec=false;
+			first=false;
+			// The panels are shown on the UI thread: a repaint that runs while another thread
+			// invalidates the control crashes GDI+ under Mono.
+			Invoke((MethodInvoker)delegate {
 			if(num==1) {
 				pictureBox1.Image=ico;
 			}
@@ -262,6 +267,7 @@ namespace SirCli
 			if(num==4) {
 				pictureBox4.Image=ico;
 			}
+			});
 			Thread.Sleep(10);
 			}catch(Exception){
 			}}

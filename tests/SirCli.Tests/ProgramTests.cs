@@ -1,0 +1,46 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SirCli.Tests
+{
+    [Collection("folder")]
+    public class ProgramTests
+    {
+        [Fact]
+        public void ServerAnswersPageAndStaticFile()
+        {
+            File.WriteAllText("files/www/a.txt", "plain");
+            Assert.Equal("<b>hi</b>", Site.Page("<b><?sir echo \"hi\"; ?></b>"));
+            string resp = Site.Get("/a.txt");
+            Assert.StartsWith("HTTP/1.0 200 OK", resp);
+            Assert.EndsWith("\r\n\r\nplain", resp);
+        }
+
+        [Fact]
+        public void ScriptWindowShowsOutput()
+        {
+            Site.Start(() => Program.Main(new[] { Script("<?sir echo \"hello\"; echo \"<br>world\"; ?>") }));
+            Site.Until(() => Application.OpenForms.OfType<Script>().Any(s => s.res.Contains("hello<br>world")));
+        }
+
+        [Fact]
+        public void PrintfLandsInConsoleGrid()
+        {
+            Site.Start(() => Program.Main(new[] { Script("<?sir showConsole(); gotoxy(2,1); printf(\"ab\"); ?>") }));
+            SirConsole con = null;
+            Site.Until(() => (con = Application.OpenForms.OfType<SirConsole>().FirstOrDefault(c => c.mysir.caras[2, 1] == 'a' && c.mysir.caras[3, 1] == 'b')) != null);
+            // Every panel is painted black on its first pass, down to its last cell.
+            Site.Until(() => con.Controls.OfType<PictureBox>().All(p => { Bitmap b = (Bitmap)p.Image; return b.GetPixel(b.Width - 1, b.Height - 1).ToArgb() == Color.Black.ToArgb(); }));
+        }
+
+        private static string Script(string code)
+        {
+            string name = "s" + (uint)code.GetHashCode() + ".sir";
+            File.WriteAllText(name, code);
+            return name;
+        }
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace SirCli.Tests
+{
+    [CollectionDefinition("folder", DisableParallelization = true)]
+    public class FolderCollection { }
+
+    /// <summary>
+    /// Sir and Server use paths relative to the current folder, so the whole run shares one
+    /// scratch folder and one server, started as Program starts it.
+    /// </summary>
+    public static class Site
+    {
+        public const int Port = 19050;
+        private static int pages = 0;
+
+        static Site()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sircli-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir + "/files/www");
+            Directory.SetCurrentDirectory(dir);
+            File.WriteAllText("set.ini", "port=" + Port + "\n");
+            Start(() => Program.Main(new string[0]));
+            Until(() => { new TcpClient("127.0.0.1", Port).Close(); return true; });
+        }
+
+        public static void Start(ThreadStart run)
+        {
+            Thread t = new Thread(run);
+            t.IsBackground = true;
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
+        /// <summary>Waits up to 15 s for cond; an exception counts as false.</summary>
+        public static void Until(Func<bool> cond)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                try { if (cond()) return; } catch { }
+                Thread.Sleep(50);
+            }
+            Assert.Fail("timed out");
+        }
+
+        public static byte[] Send(int port, string data)
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", port))
+            {
+                NetworkStream ns = c.GetStream();
+                byte[] b = Encoding.ASCII.GetBytes(data);
+                ns.Write(b, 0, b.Length);
+                MemoryStream got = new MemoryStream();
+                ns.CopyTo(got);
+                return got.ToArray();
+            }
+        }
+
+        public static string Get(string path)
+        {
+            return Encoding.UTF8.GetString(Send(Port, "GET " + path + " HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n"));
+        }
+
+        /// <summary>Serves code as a new page and returns what follows the header block.</summary>
+        public static string Page(string code)
+        {
+            string name = "t" + (++pages) + ".sir";
+            File.WriteAllText("files/www/" + name, code);
+            string resp = Get("/" + name);
+            return resp.Substring(resp.IndexOf("\r\n\r\n") + 4);
+        }
+    }
+}
