@@ -53,6 +53,11 @@ namespace SirCli {
 				pool++;
 				
 				ThreadPool.QueueUserWorkItem(new WaitCallback(s.HandleConnection));
+				// The worker lets go of the listener once it holds the connection; until then the
+				// connection is still pending and must not be handed to another worker.
+				while(s.threadListener!=null){
+					Thread.Sleep(1);
+				}
 			}
 		}
 		void loaderr(){
@@ -80,6 +85,7 @@ namespace SirCli {
 					
 					string s = System.Text.Encoding.ASCII.GetString(test);
 					string[] cfg = s.Split('\n');
+					bool chef = false;
 					foreach(string str in cfg){
 						// A bad number only skips its own line; the outer catch leaves defaults if
 						// set.ini is missing.
@@ -126,18 +132,20 @@ namespace SirCli {
 								if(sett=="chef_ip"){
 									chefip = v;
 									isdistr = true;
-									TcpClient client = new TcpClient();
-								// The announcement always goes to port 9052, not chefport, and
-								// only if chef_ip comes after myip in set.ini will the announced
-								// address be the configured one.
-								client.Connect(chefip, 9052);
-								NetworkStream ns = client.GetStream();
-								byte[] send = System.Text.Encoding.Default.GetBytes("0|"+myip);
-								ns.Write(send, 0, send.Length);
-								ns.Close();
+									chef = true;
 								}
 							}
 						} catch {}
+					}
+					// The server is announced to the chef once the whole file is read, so that
+					// chef_port and myip are the configured ones whatever their order.
+					if(chef){
+						TcpClient client = new TcpClient();
+						client.Connect(chefip, chefport);
+						NetworkStream ns = client.GetStream();
+						byte[] send = System.Text.Encoding.Default.GetBytes("0|"+myip);
+						ns.Write(send, 0, send.Length);
+						ns.Close();
 					}
 				} catch {}
 		}

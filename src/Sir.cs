@@ -195,8 +195,9 @@ namespace SirCli
                 {
                     fun_header_chef("302 Found");
                     setHead("location", f + "/", false);
-                    sendData(chefhead + fHeader);
+                    sendData(chefhead + fHeader + "\r\n");
                     firstsendecho = true;
+                    isover = true;
                 }
                 return a.Replace("//", "/") + rder;
             }
@@ -238,6 +239,7 @@ namespace SirCli
                     sourceArray = Encoding.Default.GetBytes(dat);
                     n.Write(sourceArray, 0, sourceArray.Length);
                     string responseData = "";
+                    MemoryStream raw = new MemoryStream();
                     while (true)
                     {
                         buffer = new byte[1024];
@@ -246,9 +248,11 @@ namespace SirCli
                         {
                             break;
                         }
+                        raw.Write(buffer, 0, b);
                         responseData += System.Text.Encoding.Default.GetString(buffer, 0, b);
                     }
                     n.Close();
+                    buf_data = raw.ToArray();
                     return responseData;
                 }
             }
@@ -275,6 +279,10 @@ namespace SirCli
                 if (fun == "read")
                 {
                     return readFile(req[0], true);
+                }
+                if (fun == "read_bytes")
+                {
+                    buf_data = System.IO.File.ReadAllBytes("files/" + req[0]);
                 }
                 if (fun == "create_dir")
                 {
@@ -500,8 +508,10 @@ namespace SirCli
             try
             {
                 off = false;
+                mcisdistr = mc.isdistr;
                 byte[] buffer = new byte[mc.byteload];
                 TcpClient con = (TcpClient)threadListener.AcceptTcpClient();
+                threadListener = null;
                 ns = con.GetStream();
                 connections++;
                 Console.WriteLine("\nNew client accepted: {0} active connections", connections);
@@ -510,7 +520,7 @@ namespace SirCli
                 string GetOrPost = Encoding.Default.GetString(buffer).ToCharArray()[0].ToString();
                 if (mc.isunicsvr)
                 {
-                    setVar("firstdata", Encoding.Default.GetString(buffer));
+                    setVar("firstdata", Encoding.Default.GetString(buffer).Replace("\0", ""));
                     readCode(readFile("www/index.sir", false));
                 }
                 else
@@ -584,7 +594,7 @@ namespace SirCli
                             else
                             {
                                 fHeader = (chefhead + fHeader + "Connection: close \r\n\r\n");
-                                byte[] unoB = unionB(Encoding.Default.GetBytes(fHeader), Encoding.Default.GetBytes(readFile(File2Exe, false)));
+                                byte[] unoB = unionB(Encoding.Default.GetBytes(fHeader), read_bytes(File2Exe));
                                 sendBytes(unoB);
                             }
                         }

@@ -36,6 +36,13 @@ namespace SirCli.Tests
             Site.Until(() => con.Controls.OfType<PictureBox>().All(p => { Bitmap b = (Bitmap)p.Image; return b.GetPixel(b.Width - 1, b.Height - 1).ToArgb() == Color.Black.ToArgb(); }));
         }
 
+        [Fact]
+        public void EachConnectionGetsTheNextPool()
+        {
+            int first = int.Parse(Site.Page("<?sir echo get_pool(); ?>"));
+            Assert.Equal(first + 1, int.Parse(Site.Page("<?sir echo get_pool(); ?>")));
+        }
+
         private static string Script(string code)
         {
             string name = "s" + (uint)code.GetHashCode() + ".sir";

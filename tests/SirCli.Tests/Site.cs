@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -9,25 +10,36 @@ using Xunit;
 namespace SirCli.Tests
 {
     [CollectionDefinition("folder", DisableParallelization = true)]
-    public class FolderCollection { }
+    public class FolderCollection : ICollectionFixture<Site> { }
 
     /// <summary>
     /// Sir and Server use paths relative to the current folder, so the whole run shares one
-    /// scratch folder and one server, started as Program starts it.
+    /// scratch folder, one memory server stand-in and one server, started as their Mains start
+    /// them; a listener of the tests stands for the chef.
     /// </summary>
-    public static class Site
+    public class Site
     {
         public const int Port = 19050;
+        public const string MyIp = "127.0.0.7";
+        public static TcpListener Chef = new TcpListener(IPAddress.Loopback, 19052);
         private static int pages = 0;
 
-        static Site()
+        public Site()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sircli-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir + "/files/www");
             Directory.SetCurrentDirectory(dir);
-            File.WriteAllText("set.ini", "port=" + Port + "\n");
+            Start(() => MemServer.Program.Main(new string[0]));
+            Listening(9051);
+            Chef.Start();
+            File.WriteAllText("set.ini", "port=" + Port + "\nchef_ip=127.0.0.1\nmyip=" + MyIp + "\nchef_port=19052\n");
             Start(() => Program.Main(new string[0]));
-            Until(() => { new TcpClient("127.0.0.1", Port).Close(); return true; });
+            Listening(Port);
+        }
+
+        public static void Listening(int port)
+        {
+            Until(() => { new TcpClient("127.0.0.1", port).Close(); return true; });
         }
 
         public static void Start(ThreadStart run)
@@ -73,7 +85,8 @@ namespace SirCli.Tests
             string name = "t" + (++pages) + ".sir";
             File.WriteAllText("files/www/" + name, code);
             string resp = Get("/" + name);
-            return resp.Substring(resp.IndexOf("\r\n\r\n") + 4);
+            // Behind a memory server every piece of output is marked for the cluster.
+            return resp.Substring(resp.IndexOf("\r\n\r\n") + 4).Replace("<!--CLSIRPCP-->", "");
         }
     }
 }

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace SirCli.Tests
+{
+    /// <summary>The server behind the memory server stand-in, and what its port answers besides HTTP.</summary>
+    [Collection("folder")]
+    public class ClusterTests
+    {
+        [Fact]
+        public void PngIsServedByteForByte()
+        {
+            byte[] png = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }.Concat(Enumerable.Range(0, 256).Select(i => (byte)i)).ToArray();
+            File.WriteAllBytes("files/www/i.png", png);
+            byte[] resp = Site.Send(Site.Port, "GET /i.png HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n");
+            Assert.Equal(png, resp.Skip(Encoding.ASCII.GetString(resp).IndexOf("\r\n\r\n") + 4).ToArray());
+        }
+
+        [Fact]
+        public void SessionValueLastsAcrossRequests()
+        {
+            Site.Page("<?sir num_ses(7); set_ses(u,bob); ?>");
+            Assert.Equal("bob", Site.Page("<?sir num_ses(7); echo get_ses(u); ?>"));
+            Assert.Equal("bob", File.ReadAllText("files/temp/ses/7/u.var"));
+        }
+
+        [Fact]
+        public void RedirectEndsItsHeaderAndSendsNothingMore()
+        {
+            string resp = Site.Get("/sub");
+            Assert.StartsWith("HTTP/1.0 302 Found \r\nlocation:sub/\r\n\r\n", resp);
+            Assert.DoesNotContain("HTTP", resp.Substring(4));
+        }
+
+        [Fact]
+        public void PortAnswersCountIpAndRunsCode()
+        {
+            Assert.True(int.Parse(Encoding.ASCII.GetString(Site.Send(Site.Port, "0"))) >= 1);
+            Assert.Equal(Site.MyIp, Encoding.ASCII.GetString(Site.Send(Site.Port, "2")));
+            Directory.CreateDirectory("files/temp/555");
+            File.WriteAllText("files/temp/555/c.var", Uri.EscapeDataString("varz=7"));
+            Assert.Empty(Site.Send(Site.Port, "1|555|c"));
+            Site.Until(() => File.ReadAllText("files/temp/555/z.var") == "7");
+        }
+
+        [Fact]
+        public void ServerIsAnnouncedToChefOnChefPort()
+        {
+            Site.Until(() => Site.Chef.Pending());
+            using (var c = Site.Chef.AcceptTcpClient())
+            {
+                Assert.Equal("0|" + Site.MyIp, new StreamReader(c.GetStream()).ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void UniqueServerGetsFirstDataWithoutNuls()
+        {
+            File.WriteAllText("files/www/index.sir", "<?sir echo \"[\".firstdata.\"]\"; ?>");
+            File.WriteAllText("set.ini", "port=19053\nis_unic=1\n");
+            Site.Start(() => Program.Main(new string[0]));
+            Site.Listening(19053);
+            Assert.EndsWith("[hello]<!--CLSIRPCP-->", Encoding.UTF8.GetString(Site.Send(19053, "hello")));
+        }
+    }
+}
