@@ -812,12 +812,12 @@ namespace SirCli
             string[] secode = split(code, "<?sir");
             if (secode[0].Replace(" ", "").Replace("\n", "").Replace("\r", "") != "")
             {
-                firstsendecho = true;
-                if (!off)
+                if (!off && !firstsendecho)
                 {
                     fHeader += ("Connection: close \r\n\r\n");
                     sendData(chefhead + fHeader);
                 }
+                firstsendecho = true;
                 sendData(secode[0]);
             }
             bool frst = false;
@@ -850,7 +850,7 @@ namespace SirCli
                         string[] zz = fromachar(cods, "\"");
                         foreach (string yy in zz)
                         {
-                            codes = codes.Replace("\"" + yy + "\"", "%?&" + setVirg(yy) + salv);
+                            codes = codes.Replace("\"" + yy.Replace("%", "%%") + "\"", "%?&" + setVirg(yy) + salv);
                         }
                         codes = codes.Replace(" ", "").Replace("\n", "").Replace("\r", "").Replace("\t", "");
                         codes = codes.Replace("gravity", "gravity()");
@@ -1036,7 +1036,7 @@ namespace SirCli
                         {
                             tvals[1] = "%?&" + setVirg(con.Replace(tvals[0] + ")", "")) + "|";
                             tvals[0] = oper(remfst(tvals[0], "("));
-                            if (oper(tvals[1]).Contains("stop"))
+                            if (oper(tvals[1]).Contains("stop") && oper(tvals[0]) == "1")
                             {
                                 isgrav = true;
                                 return "";
@@ -1044,7 +1044,6 @@ namespace SirCli
                             fun_if(tvals[0], tvals[1], null);
                             bn = true;
                         }
-                        bn = true;
                     }
                     if (c[0] == 'e' && c[1] == 'c' && c[2] == 'h' && c[3] == 'o')
                     {
@@ -1238,8 +1237,8 @@ namespace SirCli
                     test = test.Replace("+", "^+");
                     test = test.Replace("-", "^-");
                     test = test.Replace("%%", "^%%");
-                    test = test.Replace("*", salv + "^*");
-                    test = test.Replace("/", salv + "^/");
+                    test = test.Replace("*", "^*");
+                    test = test.Replace("/", "^/");
                     double str = 0;
                     foreach (string t in test.Split('^'))
                     {
@@ -1415,7 +1414,7 @@ namespace SirCli
                 name = name.Replace("-", "");
                 if (isNumb(val))
                 {
-                    int i = Convert.ToInt32(val) - Convert.ToInt32(getVar(name));
+                    int i = Convert.ToInt32(getVar(name)) - Convert.ToInt32(val);
                     val = "" + i;
                 }
                 else
@@ -1437,7 +1436,7 @@ namespace SirCli
                 name = name.Replace("/", "");
                 if (isNumb(val))
                 {
-                    int i = Convert.ToInt32(val) / Convert.ToInt32(getVar(name));
+                    int i = Convert.ToInt32(getVar(name)) / Convert.ToInt32(val);
                     val = "" + i;
                 }
             }
@@ -1614,13 +1613,13 @@ namespace SirCli
             }
             if (fun == "num_ses")
             {
-                if (req.Length >= 1)
+                if (req.Length >= 1 && req[0] != "")
                 {
                     return fun_numSes(Convert.ToInt32(req[0]));
                 }
                 else
                 {
-                    fun_numSes(-1);
+                    return fun_numSes(-1);
                 }
             }
             if (fun == "reqIn" && req.Length == 1)
@@ -1755,7 +1754,7 @@ namespace SirCli
                 if (Lars[0] == 'f' && Lars[1] == 'u' && Lars[2] == 'n' && Lars[3] == 'c'
                     && Lars[4] == 't' && Lars[5] == 'i' && Lars[6] == 'o' && Lars[7] == 'n')
                 {
-                    return fun_function(remfst(fun, "function"), req[0], req[1]);
+                    return fun_function(remfst(fun, "function"), string.Join(",", req.Take(req.Length - 1)), req[req.Length - 1]);
                 }
             }
             if (Lars.Length > 4 && req.Length >= 2)
@@ -1865,7 +1864,7 @@ namespace SirCli
                         {
                             foreach (string sd in def[0].Split(','))
                             {
-                                eva += "var " + sd + "=\"" + req[nows] + "\";";
+                                eva += "var " + sd + "=" + req[nows] + ";";
                                 nows++;
                             }
                         }
@@ -1957,11 +1956,10 @@ namespace SirCli
         }
         private string fun_include(string imp)
         {
-            string[] e = filedir.Split('/');
-            filedir = filedir.Replace(e[e.Length - 1], "");
+            filedir = filepos.Substring(0, filepos.LastIndexOf('/') + 1);
             string prea = areyounow;
-            areyounow = "www" + filedir + imp;
-            string rets = getFile(areyounow);
+            areyounow = filedir + imp;
+            string rets = readFile(areyounow, false);
             readCode(rets);
             areyounow = prea;
             return "";
@@ -2067,7 +2065,7 @@ namespace SirCli
                     nthr = 0;
                 }
                 thr[big] = new Thread(on_thread);
-                toex = oper(oper(fun));
+                toex = oper(fun);
                 thr[big].Start();
                 return "" + big;
             }
@@ -2078,9 +2076,16 @@ namespace SirCli
         }
         private void on_thread()
         {
-            Sir tr = new Sir();
-            tr = this;
-            tr.read(toex);
+            try
+            {
+                Sir tr = new Sir();
+                tr = this;
+                tr.read(toex);
+            }
+            catch (Exception f)
+            {
+                Console.WriteLine(f.ToString());
+            }
         }
         private void fun_stopover(string num)
         {
@@ -2088,6 +2093,9 @@ namespace SirCli
             {
                 int big = Convert.ToInt32(oper(num));
                 thr[big].Abort();
+                // The aborted thread's catch blocks stop the page that it shares: let it go on.
+                thr[big].Join();
+                gogo = true;
             }
             catch
             {

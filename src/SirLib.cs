@@ -20,7 +20,7 @@ namespace SirCli
 				return res.ToString();
 			}
 			if(fun=="2"&&(req.Length>=1)) {
-				return (Convert.ToDouble(req[0])*Convert.ToDouble(sirl.oper(req[0]))).ToString();
+				return (Convert.ToDouble(sirl.oper(req[0]))*Convert.ToDouble(sirl.oper(req[0]))).ToString();
 			}
 			return "";
 		}

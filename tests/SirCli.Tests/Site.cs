@@ -80,9 +80,9 @@ namespace SirCli.Tests
         }
 
         /// <summary>Serves code as a new page and returns what follows the header block.</summary>
-        public static string Page(string code)
+        public static string Page(string code, string name = null)
         {
-            string name = "t" + (++pages) + ".sir";
+            name = name ?? "t" + (++pages) + ".sir";
             File.WriteAllText("files/www/" + name, code);
             string resp = Get("/" + name);
             // Behind a memory server every piece of output is marked for the cluster.
