@@ -33,12 +33,15 @@ namespace MemServer {
 		static void serve(NetworkStream ns){
 			MemoryStream msg = new MemoryStream();
 			byte[] buffer = new byte[1024];
-			int b;
-			while((b = ns.Read(buffer, 0, buffer.Length)) > 0){
+			int b = ns.Read(buffer, 0, buffer.Length);
+			// A write is read to its end; the others are one short message.
+			bool write = Encoding.Default.GetString(buffer, 0, b).StartsWith("write|");
+			while(b > 0){
 				msg.Write(buffer, 0, b);
-				if(!ns.DataAvailable && !Encoding.Default.GetString(msg.ToArray()).StartsWith("write|")){
+				if(!write && !ns.DataAvailable){
 					break;
 				}
+				b = ns.Read(buffer, 0, buffer.Length);
 			}
 			byte[] data = msg.ToArray();
 			int fend = Array.IndexOf(data, (byte)'|');
