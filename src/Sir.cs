@@ -898,9 +898,11 @@ namespace SirCli
         {
             try
             {
+                // A thread that stopOver ends is no error in its page.
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0) { return ""; }
                 string texterr = split(text, ("ERX!"))[1].Split(';')[0];
-                toInt(texterr);
                 string ok = "";
+                try { ok = mc.errs[(int)toInt(texterr)] ?? ""; } catch { }
                 int noint = 1;
                 initcode = getFile(areyounow);
                 foreach (string l in initcode.Split('\n'))
@@ -912,7 +914,16 @@ namespace SirCli
                     }
                     noint++;
                 }
-                sendData(ok);
+                if (mc == null || mc.get_fatal_err)
+                {
+                    if (!firstsendecho && !off)
+                    {
+                        fHeader = (chefhead + fHeader + "Connection: close \r\n\r\n");
+                        sendData(fHeader);
+                        firstsendecho = true;
+                    }
+                    sendData(ok);
+                }
                 gogo = false;
                 return ok;
             }
@@ -2093,9 +2104,7 @@ namespace SirCli
             {
                 int big = Convert.ToInt32(oper(num));
                 thr[big].Abort();
-                // The aborted thread's catch blocks stop the page that it shares: let it go on.
                 thr[big].Join();
-                gogo = true;
             }
             catch
             {
@@ -2133,7 +2142,9 @@ namespace SirCli
         }
         private string fun_receive(string num)
         {
-            return "";
+            byte[] buffer = new byte[Convert.ToInt32(oper(num))];
+            int got = ns.Read(buffer, 0, buffer.Length);
+            return Encoding.Default.GetString(buffer, 0, got).Replace("\0", "");
         }
         private string fun_numSes(int ses)
         {

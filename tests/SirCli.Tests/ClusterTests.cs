@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -58,13 +59,24 @@ namespace SirCli.Tests
         }
 
         [Fact]
-        public void UniqueServerGetsFirstDataWithoutNuls()
+        public void UniqueServerConversesOnOneConnection()
         {
-            File.WriteAllText("files/www/index.sir", "<?sir echo \"[\".firstdata.\"]\"; ?>");
+            File.WriteAllText("files/www/index.sir", "<?sir echo \"[\".firstdata.\"]\"; echo \"[\".receive(64).\"]\"; ?>");
             File.WriteAllText("set.ini", "port=19053\nis_unic=1\n");
             Site.Start(() => Program.Main(new string[0]));
             Site.Listening(19053);
-            Assert.EndsWith("[hello]<!--CLSIRPCP-->", Encoding.UTF8.GetString(Site.Send(19053, "hello")));
+            using (TcpClient c = new TcpClient("127.0.0.1", 19053))
+            {
+                NetworkStream ns = c.GetStream();
+                ns.Write(Encoding.ASCII.GetBytes("hello"), 0, 5);
+                byte[] b = new byte[256];
+                string got = "";
+                int n;
+                while (!got.Contains("]") && (n = ns.Read(b, 0, b.Length)) > 0) got += Encoding.ASCII.GetString(b, 0, n);
+                Assert.EndsWith("[hello]<!--CLSIRPCP-->", got);
+                ns.Write(Encoding.ASCII.GetBytes("world"), 0, 5);
+                Assert.Equal("[world]<!--CLSIRPCP-->", new StreamReader(ns).ReadToEnd());
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -69,7 +70,8 @@ if (b>10) { echo ""x""; } else if (b>8) { echo ""y""; } else { echo ""z""; } ?>"
         public void OverRunsCodeInThreadAndStopOverLetsPageGoOn()
         {
             Assert.Equal("hi", Site.Page("<?sir var m=\"hi\"; var c=\"echom;\"; over(c); sleep(1000); ?>"));
-            Assert.Equal("after", Site.Page("<?sir var c=\"sleep(3000);\"; var t=over(c); sleep(200); stopOver(t); sleep(200); echo \"after\"; ?>"));
+            File.WriteAllText("files/www/stop.sir", "<?sir var t=over(\"sleep(3000);\"); stopOver(t); echo \"after\"; ?>");
+            Assert.Matches("^HTTP/1.0 200 OK [^<]*\r\n\r\n<!--CLSIRPCP-->after<!--CLSIRPCP-->$", Site.Get("/stop.sir"));
             // A thread that echoes after its page has closed must not end the server's process.
             File.WriteAllText("files/www/late.sir", "<?sir var m=\"late\"; var c=\"sleep(200);echom;\"; over(c); ?>");
             File.WriteAllText("set.ini", "port=19054\n");
@@ -81,6 +83,20 @@ if (b>10) { echo ""x""; } else if (b>8) { echo ""y""; } else { echo ""z""; } ?>"
                 Assert.False(server.HasExited);
                 server.Kill();
             }
+        }
+
+        [Fact]
+        public void FailingStatementStopsThePageWithErrIniTextOnlyWhenGetFatalErr()
+        {
+            Assert.Equal("<p>a</p>Bad call", Site.Page("<p>a</p><?sir num_ses(x); echo \"more\"; ?>"));
+            File.WriteAllText("files/www/fail.sir", "<?sir num_ses(x); echo \"more\"; ?>");
+            Assert.Matches("^HTTP/1.0 200 OK [^<]*\r\n\r\n<!--CLSIRPCP-->Bad call<!--CLSIRPCP-->$", Site.Get("/fail.sir"));
+            File.WriteAllText("set.ini", "port=19055\n");
+            Site.Start(() => Program.Main(new string[0]));
+            Site.Listening(19055);
+            string quiet = Encoding.UTF8.GetString(Site.Send(19055, "GET /fail.sir HTTP/1.0\r\n\r\n"));
+            Assert.DoesNotContain("Bad call", quiet);
+            Assert.DoesNotContain("more", quiet);
         }
 
         [Fact]

@@ -32,7 +32,9 @@ namespace SirCli.Tests
             Start(() => MemServer.Program.Main(new string[0]));
             Listening(9051);
             Chef.Start();
-            File.WriteAllText("set.ini", "port=" + Port + "\nchef_ip=127.0.0.1\nmyip=" + MyIp + "\nchef_port=19052\n");
+            File.WriteAllText("set.ini", "port=" + Port + "\nchef_ip=127.0.0.1\nmyip=" + MyIp + "\nchef_port=19052\nget_fatal_err=true\n");
+            // Line 5 is the text of error 5, a failing function call.
+            File.WriteAllText("err.ini", "\n\n\n\n\ncall=Bad call\n");
             Start(() => Program.Main(new string[0]));
             Listening(Port);
         }
