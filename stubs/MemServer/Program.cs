@@ -16,8 +16,10 @@ namespace MemServer {
 			Console.WriteLine("Memory server on 127.0.0.1:9051");
 			while(true){
 				// One connection at a time, in the order they come, so that a write is done
-				// before the read that follows it.
+				// before the read that follows it. One that sends nothing for 2 seconds (its
+				// client stopped halfway) is given up, and the next is served.
 				TcpClient client = listener.AcceptTcpClient();
+				client.ReceiveTimeout = 2000;
 				try {
 					serve(client.GetStream());
 				} catch(Exception e) {
