@@ -55,7 +55,7 @@ namespace SirCli
 		private void Script_FormClosed(object sender,FormClosedEventArgs e)
 		{
 			sir.exiting();
-			// SirConsole's drawing threads never end.
+			// SirConsole's drawing threads go on while the console is open.
 			Environment.Exit(0);
 		}
 		/// <summary>

@@ -65,7 +65,7 @@ namespace SirCli {
 				byte[] test = File.ReadAllBytes("err.ini");
 				
 				string s = System.Text.Encoding.ASCII.GetString(test);
-				string[] cfg = s.Split('\n');
+				string[] cfg = s.Replace("\r", "").Split('\n');
 				errs = new string[cfg.Length];
 				int i = 0;
 				foreach(string str in cfg){
@@ -84,7 +84,7 @@ namespace SirCli {
 					byte[] test = File.ReadAllBytes("set.ini");
 					
 					string s = System.Text.Encoding.ASCII.GetString(test);
-					string[] cfg = s.Split('\n');
+					string[] cfg = s.Replace("\r", "").Split('\n');
 					bool chef = false;
 					foreach(string str in cfg){
 						// A bad number only skips its own line; the outer catch leaves defaults if

@@ -111,10 +111,10 @@ namespace SirCli
                 host = host.Replace(" ", "");
                 byte[] sourceArray = File.ReadAllBytes("dom.ini");
                 String genv = System.Text.Encoding.ASCII.GetString(sourceArray);
-                foreach (string linea in genv.Split('\n'))
+                foreach (string linea in genv.Replace("\r", "").Split('\n'))
                 {
                     string[] splt = linea.Split('=');
-                    if (splt[0].Contains(host))
+                    if (splt[0] == host)
                     {
                         return splt[1];
                     }
@@ -186,7 +186,7 @@ namespace SirCli
                 }
                 else
                 {
-                    if (!fileExist(a))
+                    if (!fileExist(a) && dirExist(a))
                     {
                         redir = true;
                     }
@@ -488,6 +488,7 @@ namespace SirCli
             }
             catch (Exception f)
             {
+                Console.WriteLine(f.ToString());
             }
         }
         public char digkey = '\0';
@@ -613,6 +614,10 @@ namespace SirCli
             catch (Exception f)
             {
                 Console.WriteLine(f.ToString());
+                if (ns != null)
+                {
+                    ns.Close();
+                }
                 connections--;
                 Console.WriteLine("\nClient disconnected: {0} active connections", connections);
             }
@@ -904,8 +909,8 @@ namespace SirCli
                 string ok = "";
                 try { ok = mc.errs[(int)toInt(texterr)] ?? ""; } catch { }
                 int noint = 1;
-                initcode = getFile(areyounow);
-                foreach (string l in initcode.Split('\n'))
+                string source = areyounow == "" ? initcode : readFile(areyounow, false);
+                foreach (string l in source.Split('\n'))
                 {
                     if (l.Contains(nowistc))
                     {
@@ -1888,7 +1893,7 @@ namespace SirCli
                     }
                     catch
                     {
-
+                        return gterr("ERX!5;");
                     }
                 }
             }
@@ -2077,7 +2082,7 @@ namespace SirCli
                 }
                 thr[big] = new Thread(on_thread);
                 toex = oper(fun);
-                thr[big].Start();
+                thr[big].Start(toex);
                 return "" + big;
             }
             catch
@@ -2085,13 +2090,13 @@ namespace SirCli
             }
             return "";
         }
-        private void on_thread()
+        private void on_thread(object code)
         {
             try
             {
                 Sir tr = new Sir();
                 tr = this;
-                tr.read(toex);
+                tr.read((string)code);
             }
             catch (Exception f)
             {
@@ -2160,7 +2165,7 @@ namespace SirCli
         }
         private string fun_setSes(string var, string val)
         {
-            writeFile("temp/ses/" + sesnum + "/" + var + ".var", val, true);
+            writeFile("temp/ses/" + sesnum + "/" + var + ".var", Uri.EscapeDataString(val), true);
             return "";
         }
         private string fun_getSes(string var)

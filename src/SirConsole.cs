@@ -23,7 +23,7 @@ namespace SirCli
 		}
 		private void Console_Load(object sender, EventArgs e)
 		{
-			// Four threads, one per panel, each looping forever.
+			// Four threads, one per panel, each looping until the form is disposed.
 			Thread sx=new Thread(update);
 			sx.Start();
 			Thread.Sleep(10);
@@ -168,10 +168,8 @@ namespace SirCli
 		/// </summary>
 		private void update()
 		{
-			// numy++ is not atomic; the 10 ms sleeps in Console_Load space out the starts so each
-			// thread reads a different number.
-			numy++;
-			int num=numy;
+			// Each thread takes a different number, however close their starts.
+			int num=Interlocked.Increment(ref numy);
 			Bitmap ico=new Bitmap(13*25,15*13);
 			if(num==2) {
 				ico=new Bitmap(13*30,15*13);
@@ -208,11 +206,13 @@ namespace SirCli
 			char[,] plcc=new char[startx,starty];
 			char[,] plcs=new char[startx,starty];
 			bool first=true;
-			while(true) {
+			Font font=new Font("Consolas",10,FontStyle.Bold);
+			// The thread ends once the form is closed and disposed.
+			while(!IsDisposed) {
 				try{
-				Font font=new Font("Consolas",10,FontStyle.Bold);
 				Brush hj=Brushes.White;
 				Color cl=Color.Black;
+				bool drawn=false;
 			for(int i=0;i<startx;i++)
 			{
 				for(int j=0;j<starty;j++)
@@ -242,9 +242,12 @@ namespace SirCli
 								ico.SetPixel(i*13+g,j*13+l,clr);
 							}
 						}
+						gl.Dispose();
+						dr.Dispose();
 						plck[i,j]=ck;
 						plcc[i,j]=cc;
 						plcs[i,j]=cs;
+						drawn=true;
 					}
 				}
 			}	
@@ -253,24 +256,38 @@ namespace SirCli
 			mysir.updatec=false;
 			first=false;
 			// The panels are shown on the UI thread: a repaint that runs while another thread
-			// invalidates the control crashes GDI+ under Mono.
+			// invalidates the control crashes GDI+ under Mono. Each gets a copy, as this thread
+			// goes on drawing into ico while the UI paints, and only when a cell has changed.
+			if(drawn) {
 			Invoke((MethodInvoker)delegate {
+			Image shown=null;
 			if(num==1) {
-				pictureBox1.Image=ico;
+				shown=pictureBox1.Image;
+				pictureBox1.Image=new Bitmap(ico);
 			}
 			if(num==2) {
-				pictureBox2.Image=ico;
+				shown=pictureBox2.Image;
+				pictureBox2.Image=new Bitmap(ico);
 			}
 			if(num==3) {
-				pictureBox3.Image=ico;
+				shown=pictureBox3.Image;
+				pictureBox3.Image=new Bitmap(ico);
 			}
 			if(num==4) {
-				pictureBox4.Image=ico;
+				shown=pictureBox4.Image;
+				pictureBox4.Image=new Bitmap(ico);
+			}
+			if(shown!=null) {
+				shown.Dispose();
 			}
 			});
-			Thread.Sleep(10);
+			}
 			}catch(Exception){
-			}}
+			}
+			Thread.Sleep(10);
+			}
+			font.Dispose();
+			ico.Dispose();
 		}
 		private void changechar()
 		{

@@ -35,6 +35,8 @@ namespace SirCli.Tests
             string resp = Site.Get("/sub");
             Assert.StartsWith("HTTP/1.0 302 Found \r\nlocation:sub/\r\n\r\n", resp);
             Assert.DoesNotContain("HTTP", resp.Substring(4));
+            // A missing file is no folder: it gets the 404 page.
+            Assert.EndsWith("\r\n\r\n<h1>Errore 404</h1>File non trovato!<!--CLSIRPCP-->", Site.Get("/nothere.png"));
         }
 
         [Fact]

@@ -32,9 +32,10 @@ namespace SirCli.Tests
             Start(() => MemServer.Program.Main(new string[0]));
             Listening(9051);
             Chef.Start();
-            File.WriteAllText("set.ini", "port=" + Port + "\nchef_ip=127.0.0.1\nmyip=" + MyIp + "\nchef_port=19052\nget_fatal_err=true\n");
+            // Saved with Windows line endings, which the settings must not keep.
+            File.WriteAllText("set.ini", "port=" + Port + "\r\nchef_ip=127.0.0.1\r\nmyip=" + MyIp + "\r\nchef_port=19052\r\nget_fatal_err=true\r\n");
             // Line 5 is the text of error 5, a failing function call.
-            File.WriteAllText("err.ini", "\n\n\n\n\ncall=Bad call\n");
+            File.WriteAllText("err.ini", "\r\n\r\n\r\n\r\n\r\ncall=Bad call\r\n");
             Start(() => Program.Main(new string[0]));
             Listening(Port);
         }
