@@ -227,7 +227,6 @@ namespace SirCli
                 if (fun == "write")
                 {
                     string st = "write|" + af + "|" + req[1];
-                    sourceArray = new byte[st.Length];
                     sourceArray = System.Text.Encoding.Default.GetBytes(st);
                     n.Write(sourceArray, 0, sourceArray.Length);
                     n.Close();
@@ -235,7 +234,6 @@ namespace SirCli
                 else
                 {
                     string dat = fun + "|" + af;
-                    sourceArray = new byte[dat.Length];
                     sourceArray = Encoding.Default.GetBytes(dat);
                     n.Write(sourceArray, 0, sourceArray.Length);
                     string responseData = "";
@@ -511,7 +509,7 @@ namespace SirCli
                 off = false;
                 mcisdistr = mc.isdistr;
                 byte[] buffer = new byte[mc.byteload];
-                TcpClient con = (TcpClient)threadListener.AcceptTcpClient();
+                TcpClient con = threadListener.AcceptTcpClient();
                 threadListener = null;
                 ns = con.GetStream();
                 connections++;
@@ -537,7 +535,7 @@ namespace SirCli
                     }
                     if (GetOrPost == "0")
                     {
-                        sendBytes(Encoding.Default.GetBytes("" + connections.ToString() + ""));
+                        sendBytes(Encoding.Default.GetBytes(connections.ToString()));
                     }
                     if (GetOrPost == "2")
                     {
@@ -559,8 +557,7 @@ namespace SirCli
                         fHeader += "Vary: Accept-Encoding,Cookie \r\n";
                         fHeader += "Cache-Control: private, s-maxage=0, max-age=0, must-revalidate \r\n";
                         fHeader += "Content-Language: it \r\n";
-                        string ypfile = "";
-                        ypfile = getContentType(fformat);
+                        string ypfile = getContentType(fformat);
                         if (isimg(fformat, mc.forimage))
                         {
                             ypfile = "image";
@@ -1336,8 +1333,7 @@ namespace SirCli
                         try
                         {
                             // 0 = name; 1 = arg
-                            string param = test;
-                            string[] dpoap = param.Split('(');
+                            string[] dpoap = test.Split('(');
                             string edag = dpoap[1].Split(')')[0];
                             edag = oper(edag);
                             return function(dpoap[0], edag.Split(','));
@@ -1387,8 +1383,7 @@ namespace SirCli
         {
             try
             {
-                double ret = Convert.ToDouble(num);
-                return ret;
+                return Convert.ToDouble(num);
             }
             catch
             {
@@ -1833,7 +1828,7 @@ namespace SirCli
 
                         object[] args = new object[] { fun, req, numpool, filepos };
 
-                        object so = (object)t.InvokeMember("MainSir", BindingFlags.InvokeMethod, null, ob, args);
+                        object so = t.InvokeMember("MainSir", BindingFlags.InvokeMethod, null, ob, args);
                         string sn = so.ToString();
                         string dsjak;
                         if (sn.Contains("|!!"))
@@ -2094,9 +2089,7 @@ namespace SirCli
         {
             try
             {
-                Sir tr = new Sir();
-                tr = this;
-                tr.read((string)code);
+                read((string)code);
             }
             catch (Exception f)
             {
@@ -2155,7 +2148,7 @@ namespace SirCli
         {
             if (ses != -1)
             {
-                sesnum = Convert.ToInt32(ses);
+                sesnum = ses;
             }
             else
             {
@@ -2302,14 +2295,12 @@ namespace SirCli
             {
                 Thread.Sleep(10);
             }
-            int oo = digkey;
-            return oo + "";
+            return ((int)digkey).ToString();
         }
 
         private string fun_char(string c)
         {
-            char wow = (char)Convert.ToInt32(oper(c));
-            return wow + "";
+            return ((char)Convert.ToInt32(oper(c))).ToString();
         }
 
         private void fun_Beep(string inte, string tem)
