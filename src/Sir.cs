@@ -56,7 +56,7 @@ namespace SirCli
         public string javascript = "";
         public void exiting()
         {
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < thr.Length; i++)
             {
                 try
                 {
@@ -2071,7 +2071,7 @@ namespace SirCli
             {
                 int big = nthr;
                 nthr++;
-                if (nthr >= 1024)
+                if (nthr >= thr.Length)
                 {
                     nthr = 0;
                 }
