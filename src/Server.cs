@@ -11,7 +11,7 @@ namespace SirCli {
 		public int byteload = 1024*10;
 		public int passto_pack = 1;
 		public bool get_fatal_err = false;
-		private TcpListener client;
+		private TcpListener listener;
 		public string[] forimage = {"jpg","jpeg","bmp","png","ico"};
 		public string[] forhtml = {"html","htm","sir","htmlx"};
 		public string[] errs;
@@ -34,19 +34,19 @@ namespace SirCli {
 			StreamWriter mem = new StreamWriter("files/mem.ini");
 			mem.WriteLine(memip);
 			mem.Close();
-			client = new TcpListener(port);
+			listener = new TcpListener(port);
 			
 			
-			client.Start();
+			listener.Start();
 			Console.WriteLine("Waiting for clients...");
 			while(true){
 				// Polls every millisecond instead of blocking in Accept, so the worker takes the
 				// connection itself.
-				while(!client.Pending()){
+				while(!listener.Pending()){
 					Thread.Sleep(1);
 				}
 				Sir s = new Sir();
-				s.threadListener = client;
+				s.threadListener = listener;
 				// Each client gets a distinct number, starting at 100.
 				s.numpool = s.sesnum = pool;
 				s.mc = this;
@@ -62,9 +62,9 @@ namespace SirCli {
 		}
 		void loaderr(){
 			try {
-				byte[] test = File.ReadAllBytes("err.ini");
+				byte[] bytes = File.ReadAllBytes("err.ini");
 				
-				string s = System.Text.Encoding.ASCII.GetString(test);
+				string s = System.Text.Encoding.ASCII.GetString(bytes);
 				string[] cfg = s.Replace("\r", "").Split('\n');
 				errs = new string[cfg.Length];
 				int i = 0;
@@ -81,9 +81,9 @@ namespace SirCli {
 		}
 		void loadsett(){
 			try {
-					byte[] test = File.ReadAllBytes("set.ini");
+					byte[] bytes = File.ReadAllBytes("set.ini");
 					
-					string s = System.Text.Encoding.ASCII.GetString(test);
+					string s = System.Text.Encoding.ASCII.GetString(bytes);
 					string[] cfg = s.Replace("\r", "").Split('\n');
 					bool chef = false;
 					foreach(string str in cfg){
