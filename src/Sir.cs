@@ -143,12 +143,12 @@ namespace SirCli
                 return false;
             }
         }
-        private bool isimg(string frm, string[] lol)
+        private bool inFormats(string format, string[] formats)
         {
             bool bl = false;
-            foreach (string fd in lol)
+            foreach (string fd in formats)
             {
-                if (frm.Contains(fd))
+                if (format.Contains(fd))
                 {
                     bl = true;
                     break;
@@ -558,11 +558,11 @@ namespace SirCli
                         fHeader += "Cache-Control: private, s-maxage=0, max-age=0, must-revalidate \r\n";
                         fHeader += "Content-Language: it \r\n";
                         string ypfile = getContentType(fformat);
-                        if (isimg(fformat, mc.forimage))
+                        if (inFormats(fformat, mc.forimage))
                         {
                             ypfile = "image";
                         }
-                        if (isimg(fformat, mc.forhtml))
+                        if (inFormats(fformat, mc.forhtml))
                         {
                             ypfile = "text/html";
                         }
@@ -704,7 +704,7 @@ namespace SirCli
             }
             return req;
         }
-        private string djqad(string ss)
+        private string storeBrackets(string ss)
         {
             string[] sps = ss.Split('[');
             int pass = 0;
@@ -725,11 +725,11 @@ namespace SirCli
                         string optx = code.Split(']')[code.Split(']').Length - 1];
                         if (optx.Length > 0)
                         {
-                            code = remfst2(code, optx);
+                            code = remlst(code, optx);
                         }
                         code = remfst(code, "[");
-                        code = remfst2(code, "]");
-                        ss = ss.Replace("[" + code + "]", "[%?&" + setVirg(djqad(code)) + "|]");
+                        code = remlst(code, "]");
+                        ss = ss.Replace("[" + code + "]", "[%?&" + setVirg(storeBrackets(code)) + "|]");
                         code = "";
                     }
                 }
@@ -737,7 +737,7 @@ namespace SirCli
             }
             return ss;
         }
-        private string djpar(string ss)
+        private string storeParentheses(string ss)
         {
             string[] sps = ss.Split('(');
             int pass = 0;
@@ -758,11 +758,11 @@ namespace SirCli
                         string optx = code.Split(')')[code.Split(')').Length - 1];
                         if (optx.Length > 0)
                         {
-                            code = remfst2(code, optx);
+                            code = remlst(code, optx);
                         }
                         code = remfst(code, "(");
-                        code = remfst2(code, ")");
-                        ss = ss.Replace("(" + code + ")", "(%?&" + setVirg(djpar(code)) + "|)");
+                        code = remlst(code, ")");
+                        ss = ss.Replace("(" + code + ")", "(%?&" + setVirg(storeParentheses(code)) + "|)");
                         code = "";
                     }
                 }
@@ -770,7 +770,7 @@ namespace SirCli
             }
             return ss;
         }
-        private string djgruff(string ss)
+        private string storeBraces(string ss)
         {
             string[] sps = ss.Split('{');
             int pass = 0;
@@ -791,11 +791,11 @@ namespace SirCli
                         string optx = code.Split('}')[code.Split('}').Length - 1];
                         if (optx.Length > 0)
                         {
-                            code = remfst2(code, optx);
+                            code = remlst(code, optx);
                         }
                         code = remfst(code, "{");
-                        code = remfst2(code, "}");
-                        ss = ss.Replace("{" + code + "}", "{%?&" + setVirg(djpar(djgruff(code))) + "|}");
+                        code = remlst(code, "}");
+                        ss = ss.Replace("{" + code + "}", "{%?&" + setVirg(storeParentheses(storeBraces(code))) + "|}");
                         code = "";
                     }
                 }
@@ -856,9 +856,9 @@ namespace SirCli
                         }
                         codes = codes.Replace(" ", "").Replace("\n", "").Replace("\r", "").Replace("\t", "");
                         codes = codes.Replace("gravity", "gravity()");
-                        codes = djqad(codes);
-                        codes = djgruff(codes);
-                        codes = djpar(codes);
+                        codes = storeBrackets(codes);
+                        codes = storeBraces(codes);
+                        codes = storeParentheses(codes);
                         read(codes);
 
                         if (tsecode[1].Length > 1)
@@ -904,7 +904,7 @@ namespace SirCli
                 if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0) { return ""; }
                 string texterr = split(text, ("ERX!"))[1].Split(';')[0];
                 string ok = "";
-                try { ok = mc.errs[(int)toInt(texterr)] ?? ""; } catch { }
+                try { ok = mc.errs[(int)toNumber(texterr)] ?? ""; } catch { }
                 int noint = 1;
                 string source = areyounow == "" ? initcode : readFile(areyounow, false);
                 foreach (string l in source.Split('\n'))
@@ -962,7 +962,7 @@ namespace SirCli
             }
             return ret;
         }
-        private string remfst2(string test, string rem)
+        private string remlst(string test, string rem)
         {
             string ret = "";
             char[] c = test.ToCharArray();
@@ -1030,7 +1030,7 @@ namespace SirCli
                     if (c[0] == 'e' && c[1] == 'l' && c[2] == 's' && c[3] == 'e' && c[3] == '{' && uelese)
                     {
                         string toe = remfst(tc, "else{");
-                        toe = remfst2(toe, "}");
+                        toe = remlst(toe, "}");
                         read(toe);
                         bn = true;
                     }
@@ -1256,12 +1256,12 @@ namespace SirCli
                     foreach (string t in test.Split('^'))
                     {
                         bool pk = false;
-                        if (t.Contains("+")) { str += toInt(oper(t.Replace("+", ""))); pk = true; }
-                        if (t.Contains("-")) { str -= toInt(oper(t.Replace("-", ""))); pk = true; }
-                        if (t.Contains("*")) { str *= toInt(oper(t.Replace("*", ""))); pk = true; }
-                        if (t.Contains("/")) { str /= toInt(oper(t.Replace("/", ""))); pk = true; }
-                        if (t.Contains("%%")) { str %= toInt(oper(t.Replace("%%", ""))); pk = true; }
-                        if (!pk) { str = toInt(oper(t)); }
+                        if (t.Contains("+")) { str += toNumber(oper(t.Replace("+", ""))); pk = true; }
+                        if (t.Contains("-")) { str -= toNumber(oper(t.Replace("-", ""))); pk = true; }
+                        if (t.Contains("*")) { str *= toNumber(oper(t.Replace("*", ""))); pk = true; }
+                        if (t.Contains("/")) { str /= toNumber(oper(t.Replace("/", ""))); pk = true; }
+                        if (t.Contains("%%")) { str %= toNumber(oper(t.Replace("%%", ""))); pk = true; }
+                        if (!pk) { str = toNumber(oper(t)); }
                     }
                     return str.ToString();
                 }
@@ -1285,8 +1285,8 @@ namespace SirCli
                     string mo = test.Split('^')[1];
                     string di = oper(du);
                     if (mo == "==" && un == di) { ok = true; }
-                    double i = toInt(un);
-                    double j = toInt(di);
+                    double i = toNumber(un);
+                    double j = toNumber(di);
                     if (mo == "<" && i < j) { ok = true; }
                     if (mo == ">" && i > j) { ok = true; }
                     if (mo == "<=" && i <= j) { ok = true; }
@@ -1323,7 +1323,7 @@ namespace SirCli
                 if (tss.Length > 1 && tss[0] == '(' && tss[tss.Length - 1] == ')')
                 {
                     test = remfst(test, "(");
-                    test = remfst2(test, ")");
+                    test = remlst(test, ")");
                     test = oper(oper(test));
                 }
                 else
@@ -1379,7 +1379,7 @@ namespace SirCli
             }
             return ret;
         }
-        private double toInt(string num)
+        private double toNumber(string num)
         {
             try
             {
