@@ -165,12 +165,12 @@ namespace SirCli
                 e = "www" + e;
                 String[] sep = a.Split('/');
                 string f = sep[sep.Length - 1];
-                string rder = "";
+                string query = "";
                 if (a.Contains("?"))
                 {
                     string[] vrb = a.Split('?');
                     a = a.Replace("?" + vrb[1], "");
-                    rder = "?" + vrb[1];
+                    query = "?" + vrb[1];
                 }
                 bool redir = false;
                 if (!f.Contains("."))
@@ -199,7 +199,7 @@ namespace SirCli
                     firstsendecho = true;
                     isover = true;
                 }
-                return a.Replace("//", "/") + rder;
+                return a.Replace("//", "/") + query;
             }
             return "";
         }
@@ -516,7 +516,7 @@ namespace SirCli
                 Console.WriteLine("\nNew client accepted: {0} active connections", connections);
                 string data = "";
                 ns.Read(buffer, 0, buffer.Length);
-                string GetOrPost = Encoding.Default.GetString(buffer).ToCharArray()[0].ToString();
+                string kind = Encoding.Default.GetString(buffer).ToCharArray()[0].ToString();
                 if (mc.isunicsvr)
                 {
                     setVar("firstdata", Encoding.Default.GetString(buffer).Replace("\0", ""));
@@ -524,7 +524,7 @@ namespace SirCli
                 }
                 else
                 {
-                    if (GetOrPost == "1")
+                    if (kind == "1")
                     {
                         //Thread of virtualized instance of Sir
                         isover = true;
@@ -533,15 +533,15 @@ namespace SirCli
                         numpool = Convert.ToInt32(sp[1]);
                         read(oper(sp[2]));
                     }
-                    if (GetOrPost == "0")
+                    if (kind == "0")
                     {
                         sendBytes(Encoding.Default.GetBytes(connections.ToString()));
                     }
-                    if (GetOrPost == "2")
+                    if (kind == "2")
                     {
                         sendBytes(Encoding.Default.GetBytes(mc.myip));
                     }
-                    if (GetOrPost == "G" || GetOrPost == "P")
+                    if (kind == "G" || kind == "P")
                     {
                         theheader = data = Encoding.ASCII.GetString(buffer).Replace("\0", "");
                         string File2Exe = getFile(data);
@@ -557,16 +557,16 @@ namespace SirCli
                         fHeader += "Vary: Accept-Encoding,Cookie \r\n";
                         fHeader += "Cache-Control: private, s-maxage=0, max-age=0, must-revalidate \r\n";
                         fHeader += "Content-Language: it \r\n";
-                        string ypfile = getContentType(fformat);
+                        string contentType = getContentType(fformat);
                         if (inFormats(fformat, mc.forimage))
                         {
-                            ypfile = "image";
+                            contentType = "image";
                         }
                         if (inFormats(fformat, mc.forhtml))
                         {
-                            ypfile = "text/html";
+                            contentType = "text/html";
                         }
-                        fHeader += "Content-Type: " + ypfile + "; charset=utf-8 \r\n";
+                        fHeader += "Content-Type: " + contentType + "; charset=utf-8 \r\n";
                         filepos = File2Exe;
                         fileExist(File2Exe);
                         if (inWebRoot(File2Exe)
@@ -849,10 +849,10 @@ namespace SirCli
                                 codes = codes.Replace("//" + h + "\n", "\n");
                             }
                         }
-                        string[] zz = fromachar(cods, "\"");
-                        foreach (string yy in zz)
+                        string[] literals = fromachar(cods, "\"");
+                        foreach (string literal in literals)
                         {
-                            codes = codes.Replace("\"" + yy.Replace("%", "%%") + "\"", "%?&" + setVirg(yy) + salv);
+                            codes = codes.Replace("\"" + literal.Replace("%", "%%") + "\"", "%?&" + setVirg(literal) + salv);
                         }
                         codes = codes.Replace(" ", "").Replace("\n", "").Replace("\r", "").Replace("\t", "");
                         codes = codes.Replace("gravity", "gravity()");
@@ -1097,20 +1097,20 @@ namespace SirCli
                     }
                     if (!bn && tc.Contains("="))
                     {
-                        string[] ryuusei = tc.Split('=');
+                        string[] sides = tc.Split('=');
                         if (tc.Contains("(") && tc.Contains(")"))
                         {
                             string[] fg = fromchar(tc, "(", ")");
                             if (fg[0] != null)
                             {
-                                string vals = oper(ryuusei[1]);
+                                string vals = oper(sides[1]);
                                 if (therr(vals)) { gterr(vals); }
-                                setVar(ryuusei[0], vals);
+                                setVar(sides[0], vals);
                             }
                         }
-                        else if (ryuusei.Length > 1)
+                        else if (sides.Length > 1)
                         {
-                            setVar(ryuusei[0], oper(ryuusei[1]));
+                            setVar(sides[0], oper(sides[1]));
                         }
                     }
                     else if (!bn)
@@ -1150,10 +1150,10 @@ namespace SirCli
                         pass -= howMany(gf, ")");
                         if (pass == 0)
                         {
-                            string[] poj = gf.Split(')');
-                            if (poj[poj.Length - 1] != "")
+                            string[] segments = gf.Split(')');
+                            if (segments[segments.Length - 1] != "")
                             {
-                                code = "(" + gf.Replace(poj[poj.Length - 1], "");
+                                code = "(" + gf.Replace(segments[segments.Length - 1], "");
                             }
                             else
                             {
@@ -1189,8 +1189,8 @@ namespace SirCli
                         char[] sg = gf.ToCharArray();
                         if (sg.Length > 0)
                         {
-                            char lump = sg[sg.Length - 1];
-                            if (lump == '<' || lump == '>' || lump == '.' || lump == '=' || lump == '+' || lump == '-')
+                            char last = sg[sg.Length - 1];
+                            if (last == '<' || last == '>' || last == '.' || last == '=' || last == '+' || last == '-')
                             {
                                 ok = true;
                             }
@@ -1230,8 +1230,8 @@ namespace SirCli
             {
                 try
                 {
-                    string[] polass = test.Split('.');
-                    foreach (string t in polass)
+                    string[] pieces = test.Split('.');
+                    foreach (string t in pieces)
                     {
                         ret2 += oper(t);
                     }
@@ -1333,10 +1333,10 @@ namespace SirCli
                         try
                         {
                             // 0 = name; 1 = arg
-                            string[] dpoap = test.Split('(');
-                            string edag = dpoap[1].Split(')')[0];
-                            edag = oper(edag);
-                            return function(dpoap[0], edag.Split(','));
+                            string[] parts = test.Split('(');
+                            string args = parts[1].Split(')')[0];
+                            args = oper(args);
+                            return function(parts[0], args.Split(','));
                         }
                         catch (Exception oop)
                         {
@@ -1759,19 +1759,19 @@ namespace SirCli
                     fun_sleep(req[0]);
                 }
             }
-            char[] Lars = fun.ToCharArray();
-            if (Lars.Length > 7 && req.Length >= 2)
+            char[] chars = fun.ToCharArray();
+            if (chars.Length > 7 && req.Length >= 2)
             {
-                if (Lars[0] == 'f' && Lars[1] == 'u' && Lars[2] == 'n' && Lars[3] == 'c'
-                    && Lars[4] == 't' && Lars[5] == 'i' && Lars[6] == 'o' && Lars[7] == 'n')
+                if (chars[0] == 'f' && chars[1] == 'u' && chars[2] == 'n' && chars[3] == 'c'
+                    && chars[4] == 't' && chars[5] == 'i' && chars[6] == 'o' && chars[7] == 'n')
                 {
                     return fun_function(remfst(fun, "function"), string.Join(",", req.Take(req.Length - 1)), req[req.Length - 1]);
                 }
             }
-            if (Lars.Length > 4 && req.Length >= 2)
+            if (chars.Length > 4 && req.Length >= 2)
             {
-                if (Lars[0] == 'e' && Lars[1] == 'n' && Lars[2] == 't' && Lars[3] == 'e'
-                    && Lars[4] == 'r')
+                if (chars[0] == 'e' && chars[1] == 'n' && chars[2] == 't' && chars[3] == 'e'
+                    && chars[4] == 'r')
                 {
                     return fun_enter(remfst(fun, "enter"), req[1]);
                 }
@@ -1779,36 +1779,36 @@ namespace SirCli
 
             if (fun.Contains(":"))//Plugin
             {
-                string[] spds = fun.Split(':');//spds[0] è il nome del parametro
-                if (isVar(spds[0]))
+                string[] parts = fun.Split(':');//parts[0] è il nome del parametro
+                if (isVar(parts[0]))
                 {
-                    if (spds[1] == "replace")
+                    if (parts[1] == "replace")
                     {
-                        return funp_replace(spds[0], req[0], req[1]);
+                        return funp_replace(parts[0], req[0], req[1]);
                     }
-                    if (spds[1] == "split")
+                    if (parts[1] == "split")
                     {
-                        return funp_split(spds[0], req[0]);
+                        return funp_split(parts[0], req[0]);
                     }
-                    if (spds[1] == "getpool")
+                    if (parts[1] == "getpool")
                     {
-                        return funp_getpool(spds[0], req[0]);
+                        return funp_getpool(parts[0], req[0]);
                     }
-                    if (spds[1] == "setpool")
+                    if (parts[1] == "setpool")
                     {
-                        return funp_setpool(spds[0], req[0], req[1]);
+                        return funp_setpool(parts[0], req[0], req[1]);
                     }
-                    if (spds[1] == "2")
+                    if (parts[1] == "2")
                     {
-                        return lib.maths("2", spds);
+                        return lib.maths("2", parts);
                     }
-                    if (spds[1] == "sqrt")
+                    if (parts[1] == "sqrt")
                     {
-                        return lib.maths("sqrt", spds);
+                        return lib.maths("sqrt", parts);
                     }
-                    if (spds[0] == "file" && getVar("file") == "file")
+                    if (parts[0] == "file" && getVar("file") == "file")
                     {
-                        return files(spds[1], req);
+                        return files(parts[1], req);
                     }
                     try
                     {
@@ -1820,8 +1820,8 @@ namespace SirCli
                             cf++;
                         }
 
-                        String TypeDL = "lib/" + getVar(spds[0]) + ".dll";
-                        Assembly g = Assembly.LoadFrom(TypeDL);
+                        String dll = "lib/" + getVar(parts[0]) + ".dll";
+                        Assembly g = Assembly.LoadFrom(dll);
                         Type t = g.GetTypes()[0];
 
                         object ob = Activator.CreateInstance(t);
@@ -1830,19 +1830,19 @@ namespace SirCli
 
                         object so = t.InvokeMember("MainSir", BindingFlags.InvokeMethod, null, ob, args);
                         string sn = so.ToString();
-                        string dsjak;
+                        string result;
                         if (sn.Contains("|!!"))
                         {
                             string[] extrcode = split(sn, "|!!");
                             string LsCode = sn.Replace(extrcode[0] + "|!!", "");
                             readCode("<?sir" + LsCode + "?>");
-                            dsjak = extrcode[0];
+                            result = extrcode[0];
                         }
                         else
                         {
-                            dsjak = so.ToString();
+                            result = so.ToString();
                         }
-                        return dsjak;
+                        return result;
                     }
                     catch (Exception e)
                     {
@@ -1851,13 +1851,13 @@ namespace SirCli
                 }
                 else
                 {
-                    if (spds[0] == "math")
+                    if (parts[0] == "math")
                     {
-                        return lib.maths(spds[1], req);
+                        return lib.maths(parts[1], req);
                     }
-                    if (spds[0] == "time")
+                    if (parts[0] == "time")
                     {
-                        return lib.time(spds[1], req);
+                        return lib.time(parts[1], req);
                     }
                 }
             }
