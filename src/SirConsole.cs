@@ -8,7 +8,7 @@ namespace SirCli
 	public class SirConsole:Form
 	{
 		public Sir mysir;
-		int numy=0;
+		int lastPanel=0;
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.Timer timer1;
 		private PictureBox pictureBox1;
@@ -162,60 +162,60 @@ namespace SirCli
 			return res;
 		}
 		/// <summary>
-		/// Each of the four threads takes the next value of numy as its panel number: 1 top-left
+		/// Each of the four threads takes the next value of lastPanel as its panel number: 1 top-left
 		/// 25x15 cells, 2 top-right 30x15, 3 bottom-left 25x20, 4 bottom-right 30x20. Cells are 13
 		/// pixels square, so panel 2 is 390x195.
 		/// </summary>
 		private void update()
 		{
 			// Each thread takes a different number, however close their starts.
-			int num=Interlocked.Increment(ref numy);
-			Bitmap ico=new Bitmap(13*25,15*13);
+			int num=Interlocked.Increment(ref lastPanel);
+			Bitmap image=new Bitmap(13*25,15*13);
 			if(num==2) {
-				ico=new Bitmap(13*30,15*13);
+				image=new Bitmap(13*30,15*13);
 			}
 			if(num==3) {
-				ico=new Bitmap(13*25,20*13);
+				image=new Bitmap(13*25,20*13);
 			}
 			if(num==4) {
-				ico=new Bitmap(13*30,20*13);
+				image=new Bitmap(13*30,20*13);
 			}
-			int startx=25;
-			int starty=15;
+			int cols=25;
+			int rows=15;
 			int offx=0;
 			int offy=0;
 			if(num==2) {
-				startx=30;
-				starty=15;
+				cols=30;
+				rows=15;
 				offx=25;
 			}
 			if(num==3) {
-				startx=25;
-				starty=20;
+				cols=25;
+				rows=20;
 				offy=15;
 			}
 			if(num==4) {
-				startx=30;
-				starty=20;
+				cols=30;
+				rows=20;
 				offx=25;
 				offy=15;
 			}
 			// Last-drawn character, foreground and background per cell; a cell is only re-rendered
 			// on the thread's first pass, when one of them changes or updatec forces a full redraw.
-			char[,] plck=new char[startx,starty];
-			char[,] plcc=new char[startx,starty];
-			char[,] plcs=new char[startx,starty];
+			char[,] drawnChar=new char[cols,rows];
+			char[,] drawnColor=new char[cols,rows];
+			char[,] drawnBack=new char[cols,rows];
 			bool first=true;
 			Font font=new Font("Consolas",10,FontStyle.Bold);
 			// The thread ends once the form is closed and disposed.
 			while(!IsDisposed) {
 				try{
-				Brush hj=Brushes.White;
-				Color cl=Color.Black;
+				Brush fore=Brushes.White;
+				Color back=Color.Black;
 				bool drawn=false;
-			for(int i=0;i<startx;i++)
+			for(int i=0;i<cols;i++)
 			{
-				for(int j=0;j<starty;j++)
+				for(int j=0;j<rows;j++)
 				{
 					// Offsets map panel-local cells into the shared grid, which is 55 columns by
 					// 35 rows across the four panels.
@@ -224,29 +224,29 @@ namespace SirCli
 					char ck=mysir.caras[ix,jy];
 					char cc=mysir.colors[ix,jy];
 					char cs=mysir.sfondos[ix,jy];
-					hj=getBrush(cc);
-					cl=getColor(cs);
-					if(ck!=plck[i,j]||plcc[i,j]!=cc||plcs[i,j]!=cs||mysir.updatec==true||first) {
-						Bitmap dr=new Bitmap(13,13);
-						Graphics gl=Graphics.FromImage(dr);
-						gl.DrawString(ck+"",font,hj,new PointF(0,0));					
+					fore=getBrush(cc);
+					back=getColor(cs);
+					if(ck!=drawnChar[i,j]||drawnColor[i,j]!=cc||drawnBack[i,j]!=cs||mysir.updatec==true||first) {
+						Bitmap cell=new Bitmap(13,13);
+						Graphics graphics=Graphics.FromImage(cell);
+						graphics.DrawString(ck+"",font,fore,new PointF(0,0));					
 						for(int g=0;g<13;g++)
 						{
 							for(int l=0;l<13;l++)
 							{
-								Color clr=dr.GetPixel(g,l);
+								Color clr=cell.GetPixel(g,l);
 								// Pixels the text left transparent take the background colour.
 								if(clr.A==0) {
-									clr=cl;
+									clr=back;
 								}
-								ico.SetPixel(i*13+g,j*13+l,clr);
+								image.SetPixel(i*13+g,j*13+l,clr);
 							}
 						}
-						gl.Dispose();
-						dr.Dispose();
-						plck[i,j]=ck;
-						plcc[i,j]=cc;
-						plcs[i,j]=cs;
+						graphics.Dispose();
+						cell.Dispose();
+						drawnChar[i,j]=ck;
+						drawnColor[i,j]=cc;
+						drawnBack[i,j]=cs;
 						drawn=true;
 					}
 				}
@@ -257,25 +257,25 @@ namespace SirCli
 			first=false;
 			// The panels are shown on the UI thread: a repaint that runs while another thread
 			// invalidates the control crashes GDI+ under Mono. Each gets a copy, as this thread
-			// goes on drawing into ico while the UI paints, and only when a cell has changed.
+			// goes on drawing into image while the UI paints, and only when a cell has changed.
 			if(drawn) {
 			Invoke((MethodInvoker)delegate {
 			Image shown=null;
 			if(num==1) {
 				shown=pictureBox1.Image;
-				pictureBox1.Image=new Bitmap(ico);
+				pictureBox1.Image=new Bitmap(image);
 			}
 			if(num==2) {
 				shown=pictureBox2.Image;
-				pictureBox2.Image=new Bitmap(ico);
+				pictureBox2.Image=new Bitmap(image);
 			}
 			if(num==3) {
 				shown=pictureBox3.Image;
-				pictureBox3.Image=new Bitmap(ico);
+				pictureBox3.Image=new Bitmap(image);
 			}
 			if(num==4) {
 				shown=pictureBox4.Image;
-				pictureBox4.Image=new Bitmap(ico);
+				pictureBox4.Image=new Bitmap(image);
 			}
 			if(shown!=null) {
 				shown.Dispose();
@@ -287,7 +287,7 @@ namespace SirCli
 			Thread.Sleep(10);
 			}
 			font.Dispose();
-			ico.Dispose();
+			image.Dispose();
 		}
 		private void changechar()
 		{
