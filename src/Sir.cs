@@ -31,7 +31,7 @@ namespace SirCli
         private string filepos = "";
         private string chefhead = "";
         private string limitpath = "";
-        private bool off = true;
+        private bool offline = true;
         private SirLib lib = new SirLib();
         public int numpool = 0;
         private int numbint = 0;
@@ -443,7 +443,7 @@ namespace SirCli
         }
         private void sendData(string text)
         {
-            if (off)
+            if (offline)
             {
                 setScript(text.Replace("\\'", "\""));
                 refScript();
@@ -459,7 +459,7 @@ namespace SirCli
         {
             if (!isover)
             {
-                if (off)
+                if (offline)
                 {
                     sendData(System.Text.Encoding.Default.GetString(text));
                 }
@@ -478,7 +478,7 @@ namespace SirCli
                 {
                     createDir("temp/" + numpool.ToString() + "/");
                 }
-                off = true;
+                offline = true;
                 setVar("true", "1");//The main func read arg 0=1 True
                 setVar("false", "0");
                 refScript();
@@ -506,7 +506,7 @@ namespace SirCli
         {
             try
             {
-                off = false;
+                offline = false;
                 mcisdistr = mc.isdistr;
                 byte[] buffer = new byte[mc.byteload];
                 TcpClient con = threadListener.AcceptTcpClient();
@@ -814,7 +814,7 @@ namespace SirCli
             string[] secode = split(code, "<?sir");
             if (secode[0].Replace(" ", "").Replace("\n", "").Replace("\r", "") != "")
             {
-                if (!off && !firstsendecho)
+                if (!offline && !firstsendecho)
                 {
                     fHeader += ("Connection: close \r\n\r\n");
                     sendData(chefhead + fHeader);
@@ -863,7 +863,7 @@ namespace SirCli
 
                         if (tsecode[1].Length > 1)
                         {
-                            if ((!firstsendecho) && (!off))
+                            if ((!firstsendecho) && (!offline))
                             {
                                 firstsendecho = true;
                                 fHeader = (chefhead + fHeader + "Connection: close \r\n\r\n");
@@ -918,7 +918,7 @@ namespace SirCli
                 }
                 if (mc == null || mc.get_fatal_err)
                 {
-                    if (!firstsendecho && !off)
+                    if (!firstsendecho && !offline)
                     {
                         fHeader = (chefhead + fHeader + "Connection: close \r\n\r\n");
                         sendData(fHeader);
@@ -1061,7 +1061,7 @@ namespace SirCli
                     if (c[0] == 'e' && c[1] == 'c' && c[2] == 'h' && c[3] == 'o')
                     {
                         if ((!firstsendecho)
-                            && (!off))
+                            && (!offline))
                         {
                             fHeader = (chefhead + fHeader + "Connection: close \r\n\r\n");
                             sendData(fHeader);
@@ -1100,8 +1100,8 @@ namespace SirCli
                         string[] sides = tc.Split('=');
                         if (tc.Contains("(") && tc.Contains(")"))
                         {
-                            string[] fg = fromchar(tc, "(", ")");
-                            if (fg[0] != null)
+                            string[] inParens = fromchar(tc, "(", ")");
+                            if (inParens[0] != null)
                             {
                                 string vals = oper(sides[1]);
                                 if (therr(vals)) { gterr(vals); }
@@ -1280,18 +1280,18 @@ namespace SirCli
                         test = test.Replace("<", "^<^"); test = test.Replace(">", "^>^");
                         test = test.Replace("==", "^==^"); test = test.Replace("!=", "^!=^");
                     }
-                    string un = oper(test.Split('^')[0]);
-                    string du = test.Split('^')[2];
-                    string mo = test.Split('^')[1];
-                    string di = oper(du);
-                    if (mo == "==" && un == di) { ok = true; }
-                    double i = toNumber(un);
-                    double j = toNumber(di);
-                    if (mo == "<" && i < j) { ok = true; }
-                    if (mo == ">" && i > j) { ok = true; }
-                    if (mo == "<=" && i <= j) { ok = true; }
-                    if (mo == ">=" && i >= j) { ok = true; }
-                    if (mo == "!=" && un != di) { ok = true; }
+                    string left = oper(test.Split('^')[0]);
+                    string rightCode = test.Split('^')[2];
+                    string op = test.Split('^')[1];
+                    string right = oper(rightCode);
+                    if (op == "==" && left == right) { ok = true; }
+                    double i = toNumber(left);
+                    double j = toNumber(right);
+                    if (op == "<" && i < j) { ok = true; }
+                    if (op == ">" && i > j) { ok = true; }
+                    if (op == "<=" && i <= j) { ok = true; }
+                    if (op == ">=" && i >= j) { ok = true; }
+                    if (op == "!=" && left != right) { ok = true; }
                     if (ok) { ret2 = "1"; } else { ret2 = "0"; }
                     return ret2;
                 }
@@ -2303,17 +2303,14 @@ namespace SirCli
             return ((char)Convert.ToInt32(oper(c))).ToString();
         }
 
-        private void fun_Beep(string inte, string tem)
+        private void fun_Beep(string frequency, string duration)
         {
-            int inteM = Convert.ToInt32(inte);
-            int temM = Convert.ToInt32(tem);
-            sc.beep(inteM, temM);
+            sc.beep(Convert.ToInt32(frequency), Convert.ToInt32(duration));
         }
 
         private void fun_sleep(string time)
         {
-            int temM = Convert.ToInt32(oper(time));
-            Thread.Sleep(temM);
+            Thread.Sleep(Convert.ToInt32(oper(time)));
         }
     }
 }
