@@ -39,7 +39,6 @@ namespace SirCli
         private static int connections = 0;
 
         private Thread[] thr = new Thread[1024];
-        private string toex = "";
         private string retext = "";
         private bool firstsendecho = false;
         private byte[] buf_data;
@@ -2076,8 +2075,7 @@ namespace SirCli
                     nthr = 0;
                 }
                 thr[big] = new Thread(on_thread);
-                toex = oper(fun);
-                thr[big].Start(toex);
+                thr[big].Start(oper(fun));
                 return "" + big;
             }
             catch
